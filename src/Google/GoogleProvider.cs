@@ -72,7 +72,7 @@ public class GoogleProvider : BaseAiProvider
         string model,
         CancellationToken cancellationToken = default)
     {
-        var doc = JsonDocument.Parse(rawJson);
+        using var doc = JsonDocument.Parse(rawJson);
         var root = doc.RootElement;
 
         // A fresh GUID is made on every parse, so each streamed chunk gets its own Id rather than

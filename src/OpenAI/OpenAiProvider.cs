@@ -57,7 +57,7 @@ public class OpenAiProvider : BaseAiProvider
     protected override async Task<AiResponse> ParseSuccessResponseAsync(string rawJson, string model,
         CancellationToken cancellationToken = default)
     {
-        var doc = System.Text.Json.JsonDocument.Parse(rawJson);
+        using var doc = System.Text.Json.JsonDocument.Parse(rawJson);
         var root = doc.RootElement;
 
         // GetProperty throws when id or model is missing, and likewise when a choice lacks index
@@ -119,7 +119,7 @@ public class OpenAiProvider : BaseAiProvider
     private async Task<AiResponse> ParseStreamChunkAsync(string json, string model,
         CancellationToken cancellationToken)
     {
-        var doc = System.Text.Json.JsonDocument.Parse(json);
+        using var doc = System.Text.Json.JsonDocument.Parse(json);
         var root = doc.RootElement;
 
         var response = new AiResponse
